@@ -18,8 +18,8 @@ public class Release {
  public string version; public long sequence; public string archive, sha256; public long size;
 }
 public class Launcher : Form {
- const string Origin="https://game-server.example";
- const string PublicKey="<RSAKeyValue><Modulus>wJuP4IShm0uSuo9WPx/W+u3iXfCDDnL6bRy/pE9LypBSVZGPOX+NCNnRWeuWsFs+LO3OEbRpJp81eQkTBwHDrYCtDFdiIgHuUd3OCHgQQ/AfiaXzbTEWi6EQred3C3DAoLBprwMm9IhhO/8huQhz0lxyRoh6C61hq5FKH9p+Tm+7w9YAPH5Iw+ynyatM65cip6ojJVzopLgFXuYP2y0Q0BsrWbR2VYFTbzpV/fjzSSgRH80QIcMGjleTmVsJGOvdStvZ352TUWv90uqcl8SEezNJCSM7l6xKKIjl9vKhaJt8b0W8brCLKELJM4aOCmv5Q7TIelWnwxmGZIFeFnCvzmu7mTWrc2o/IVCpB2Q+AC6w1XKuTID5J6LjElyoVMuA8oqSwyosckGOgtwo7fKxNT34NrdYopGul2Z5y4a7DkMabT6zrSSmudBqC6Cizaz/q7aHaRnGpsZR2TBrNNvcpGXaO0g3PdKVTJAqnMPrbF8zMMf/He4ObWz8U8OUoFrX</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+ static readonly string Origin=Environment.GetEnvironmentVariable("GALTARIA_ORIGIN")??"https://game-server.example";
+ static readonly string PublicKey=Environment.GetEnvironmentVariable("GALTARIA_PUBLIC_KEY")??"<RSAKeyValue><Modulus>wJuP4IShm0uSuo9WPx/W+u3iXfCDDnL6bRy/pE9LypBSVZGPOX+NCNnRWeuWsFs+LO3OEbRpJp81eQkTBwHDrYCtDFdiIgHuUd3OCHgQQ/AfiaXzbTEWi6EQred3C3DAoLBprwMm9IhhO/8huQhz0lxyRoh6C61hq5FKH9p+Tm+7w9YAPH5Iw+ynyatM65cip6ojJVzopLgFXuYP2y0Q0BsrWbR2VYFTbzpV/fjzSSgRH80QIcMGjleTmVsJGOvdStvZ352TUWv90uqcl8SEezNJCSM7l6xKKIjl9vKhaJt8b0W8brCLKELJM4aOCmv5Q7TIelWnwxmGZIFeFnCvzmu7mTWrc2o/IVCpB2Q+AC6w1XKuTID5J6LjElyoVMuA8oqSwyosckGOgtwo7fKxNT34NrdYopGul2Z5y4a7DkMabT6zrSSmudBqC6Cizaz/q7aHaRnGpsZR2TBrNNvcpGXaO0g3PdKVTJAqnMPrbF8zMMf/He4ObWz8U8OUoFrX</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
  const string ProductFolder="GaltariaLegacy";
  static readonly System.Web.Script.Serialization.JavaScriptSerializer json=new System.Web.Script.Serialization.JavaScriptSerializer();
  readonly string root; readonly Label status; readonly Button action; readonly ProgressBar progress;
