@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -21,9 +22,9 @@ public class Launcher : Form {
  static readonly string Origin=Environment.GetEnvironmentVariable("GALTARIA_ORIGIN")??"https://game-server.example";
  static readonly string PublicKey=Environment.GetEnvironmentVariable("GALTARIA_PUBLIC_KEY")??"<RSAKeyValue><Modulus>wJuP4IShm0uSuo9WPx/W+u3iXfCDDnL6bRy/pE9LypBSVZGPOX+NCNnRWeuWsFs+LO3OEbRpJp81eQkTBwHDrYCtDFdiIgHuUd3OCHgQQ/AfiaXzbTEWi6EQred3C3DAoLBprwMm9IhhO/8huQhz0lxyRoh6C61hq5FKH9p+Tm+7w9YAPH5Iw+ynyatM65cip6ojJVzopLgFXuYP2y0Q0BsrWbR2VYFTbzpV/fjzSSgRH80QIcMGjleTmVsJGOvdStvZ352TUWv90uqcl8SEezNJCSM7l6xKKIjl9vKhaJt8b0W8brCLKELJM4aOCmv5Q7TIelWnwxmGZIFeFnCvzmu7mTWrc2o/IVCpB2Q+AC6w1XKuTID5J6LjElyoVMuA8oqSwyosckGOgtwo7fKxNT34NrdYopGul2Z5y4a7DkMabT6zrSSmudBqC6Cizaz/q7aHaRnGpsZR2TBrNNvcpGXaO0g3PdKVTJAqnMPrbF8zMMf/He4ObWz8U8OUoFrX</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
  const string ProductFolder="GaltariaLegacy";
- static readonly System.Web.Script.Serialization.JavaScriptSerializer json=new System.Web.Script.Serialization.JavaScriptSerializer();
+ static readonly JavaScriptSerializer json=new JavaScriptSerializer();
  readonly string root; readonly Label status; readonly Button action; readonly ProgressBar progress;
- bool working; System.Diagnostics.Process game;
+ bool working; Process game;
 
  static string Digest(string file){ using(var f=File.OpenRead(file))using(var sha=SHA256.Create())return BitConverter.ToString(sha.ComputeHash(f)).Replace("-","").ToLowerInvariant(); }
  /// <summary>
@@ -40,7 +41,7 @@ public class Launcher : Form {
  /// Declared uncompressed sizes and the entry count are capped. An archive that lacks the client
  /// executable is refused.
  /// </summary>
- static void Extract(string archive,string destination){ long total=0; var seen=new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase); using(var zip=ZipFile.OpenRead(archive)) foreach(var entry in zip.Entries){ var name=entry.FullName.Replace('\\','/'); if(name.Contains(":")||name.StartsWith("/")||Array.Exists(name.Split('/'),p=>p==".."||p=="."||p.EndsWith(".")||p.EndsWith(" ")))throw new Exception("Unsafe path in update."); var full=Path.GetFullPath(Path.Combine(destination,name)); if(!full.StartsWith(Path.GetFullPath(destination)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)||!seen.Add(full))throw new Exception("Unsafe or duplicate path in update."); total+=entry.Length; if(total>3000000000||zip.Entries.Count>60000)throw new Exception("Update exceeds installation limits."); if(name.EndsWith("/"))Directory.CreateDirectory(full); else {Directory.CreateDirectory(Path.GetDirectoryName(full)); entry.ExtractToFile(full,false);} } if(!File.Exists(Path.Combine(destination,"Dofus Retro.exe")))throw new Exception("Client executable is missing from the update."); }
+ static void Extract(string archive,string destination){ long total=0; var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase); using(var zip=ZipFile.OpenRead(archive)) foreach(var entry in zip.Entries){ var name=entry.FullName.Replace('\\','/'); if(name.Contains(":")||name.StartsWith("/")||Array.Exists(name.Split('/'),p=>p==".."||p=="."||p.EndsWith(".")||p.EndsWith(" ")))throw new Exception("Unsafe path in update."); var full=Path.GetFullPath(Path.Combine(destination,name)); if(!full.StartsWith(Path.GetFullPath(destination)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)||!seen.Add(full))throw new Exception("Unsafe or duplicate path in update."); total+=entry.Length; if(total>3000000000||zip.Entries.Count>60000)throw new Exception("Update exceeds installation limits."); if(name.EndsWith("/"))Directory.CreateDirectory(full); else {Directory.CreateDirectory(Path.GetDirectoryName(full)); entry.ExtractToFile(full,false);} } if(!File.Exists(Path.Combine(destination,"Dofus Retro.exe")))throw new Exception("Client executable is missing from the update."); }
  public Launcher(string testRoot=null){
   root=testRoot==null?Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),ProductFolder):Path.GetFullPath(testRoot); Text="Galtaria Legacy Launcher"; ClientSize=new Size(590,330); FormBorderStyle=FormBorderStyle.FixedDialog; MaximizeBox=false; StartPosition=FormStartPosition.CenterScreen; BackColor=Color.FromArgb(19,36,29); ForeColor=Color.Beige;
   Controls.Add(new Label{Text="GALTARIA LEGACY",Font=new Font("Georgia",27F),AutoSize=true,Location=new Point(30,30)});
