@@ -60,7 +60,7 @@ public class Launcher : Form {
  /// Updating while the game runs would move its folder from under it. The working flag blocks
  /// closing the window until Install returns.
  /// </summary>
- async Task Run(){ if(game!=null&&!game.HasExited){status.Text="The game is already running. Close it before updating.";return;} working=true; action.Enabled=false; try{ string executable=await Task.Run(new Func<string>(Install)); game=Process.Start(new ProcessStartInfo(executable,"--disable-gpu"){WorkingDirectory=Path.GetDirectoryName(executable)}); status.Text="Game started. Enjoy your adventure!"; action.Text="Check for updates and Play"; }catch(Exception e){status.Text="Could not update: "+e.Message;}finally{working=false;action.Enabled=true;} }
+ async Task Run(){ if(game!=null&&!game.HasExited){status.Text="The game is already running. Close it before updating.";return;} working=true; action.Enabled=false; try{ string executable=await Task.Run(Install); game=Process.Start(new ProcessStartInfo(executable,"--disable-gpu"){WorkingDirectory=Path.GetDirectoryName(executable)}); status.Text="Game started. Enjoy your adventure!"; action.Text="Check for updates and Play"; }catch(Exception e){status.Text="Could not update: "+e.Message;}finally{working=false;action.Enabled=true;} }
  string Install(){
   Directory.CreateDirectory(root); string current=Path.Combine(root,"client"), previous=Path.Combine(root,"previous"), staging=Path.Combine(root,"staging"), download=Path.Combine(root,"download.zip"), stateFile=Path.Combine(root,"installed.json");
   // If an earlier run stopped after moving the client aside but before installing the new one, the
