@@ -67,11 +67,11 @@ public class Launcher : Form {
   // backup is restored first so the up-to-date check below sees it.
   if(!Directory.Exists(current)&&Directory.Exists(previous))Directory.Move(previous,current);
   using(var client=new WebClient()){
-   Report("Checking for updates…",0); byte[] manifestBytes=client.DownloadData(Origin+"/downloads/manifest.json"); Release release=ReadManifest(manifestBytes); Release installed;
+   Report("Checking for updates…",0); byte[] manifestBytes=client.DownloadData(Origin+"/downloads/manifest.json"); Release release=ReadManifest(manifestBytes);
    // The state file is the stored signed manifest, so it is verified again on read. Sequence
    // numbers may only grow, and a reused number must carry the same hash. The install is skipped
    // only when the hash matches and the executable is still present.
-   if(File.Exists(stateFile)){ installed=ReadManifest(File.ReadAllBytes(stateFile)); if(release.sequence<installed.sequence)throw new Exception("An older release was offered. Update refused."); if(release.sequence==installed.sequence&&release.sha256!=installed.sha256)throw new Exception("Release number reused with different content."); if(release.sha256==installed.sha256&&File.Exists(Path.Combine(current,"Dofus Retro.exe"))){Report("Your client is up to date.",100);return Path.Combine(current,"Dofus Retro.exe");} }
+   if(File.Exists(stateFile)){ Release installed=ReadManifest(File.ReadAllBytes(stateFile)); if(release.sequence<installed.sequence)throw new Exception("An older release was offered. Update refused."); if(release.sequence==installed.sequence&&release.sha256!=installed.sha256)throw new Exception("Release number reused with different content."); if(release.sha256==installed.sha256&&File.Exists(Path.Combine(current,"Dofus Retro.exe"))){Report("Your client is up to date.",100);return Path.Combine(current,"Dofus Retro.exe");} }
    // Needs the archive size plus a fixed 3,000,000,000 bytes for extraction, the same ceiling
    // Extract enforces.
    if(new DriveInfo(Path.GetPathRoot(root)).AvailableFreeSpace<release.size+3000000000L)throw new Exception("Please free at least 4 GB of disk space.");
